@@ -67,7 +67,7 @@ public static class World
         shared.m_useDurabilityDrain = 1f;
 
         CraftingStation workbench = Prefab<CraftingStation>(prefabs, "piece_workbench");
-        workbench.m_name = "$piece_workbench";
+        workbench.m_name = "Workbench";
         workbench.gameObject.AddComponent<Piece>().m_name = "Workbench";
 
         Active<ZNetScene>("_ZNetScene").m_prefabs = new List<GameObject>
