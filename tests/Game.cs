@@ -20,6 +20,7 @@ namespace FenmeNia.TerrainAdjuster.Tests;
 internal sealed class Game : IDisposable
 {
     private readonly string previousFolder = Directory.GetCurrentDirectory();
+    private readonly string folder = Directory.CreateTempSubdirectory("terrainadjuster").FullName;
     private readonly TextWriter previousOut = System.Console.Out;
     private readonly StringWriter output = new();
     internal readonly Player Player;
@@ -27,7 +28,7 @@ internal sealed class Game : IDisposable
 
     internal Game(string settings = null, Action before = null)
     {
-        Directory.SetCurrentDirectory(Directory.CreateTempSubdirectory("terrainadjuster").FullName);
+        Directory.SetCurrentDirectory(folder);
         if (settings != null)
         {
             Directory.CreateDirectory("BepInEx/config");
@@ -114,5 +115,6 @@ internal sealed class Game : IDisposable
         UnityEngine.Object.Destroy(Plugin.gameObject);
         System.Console.SetOut(previousOut);
         Directory.SetCurrentDirectory(previousFolder);
+        Directory.Delete(folder, true);
     }
 }
