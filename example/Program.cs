@@ -10,7 +10,6 @@ using FenmeNia.TerrainAdjuster;
 using FenmeNia.TerrainAdjuster.Terrain;
 using Jotunn.Managers;
 using UnityEngine;
-using UnityEngine.InputSystem;
 
 const string Usage = "usage: craft | give <item> <count> | equip | unequip | list | select <display name> | stand <x> <z> | " +
     "wheel <notches> | place <x> <z> [shift] | workbench <x> <z> | menu open|close | set <Section> <Key> <value> | " +
@@ -73,25 +72,10 @@ bool Run(string[] words)
             Say("standing at " + player.transform.position);
             return true;
         case "wheel" when words.Length == 2:
-            int notches = int.Parse(words[1]);
-            float read = 0f;
-            ZInput.SetKey(KeyCode.LeftControl, true);
-            for (int i = 0; i < Math.Abs(notches); i++)
-            {
-                Mouse.current.scroll.value = new Vector2(0f, Math.Sign(notches) * 120f);
-                EngineLoop.Step();
-                read += ZInput.GetMouseScrollWheel();
-            }
-            Mouse.current.scroll.value = default;
-            ZInput.SetKey(KeyCode.LeftControl, false);
-            Say("the game read from the wheel: " + read.ToString(CultureInfo.InvariantCulture));
+            Say("the game read from the wheel: " + World.Wheel(int.Parse(words[1])).ToString(CultureInfo.InvariantCulture));
             return true;
         case "place" when words.Length == 3 || words.Length == 4 && words[3] == "shift":
-            player.m_aimPoint = new Vector3(Number(words[1]), 0f, Number(words[2]));
-            player.m_placeRequested = true;
-            ZInput.SetKey(KeyCode.LeftShift, words.Length == 4);
-            EngineLoop.Step();
-            ZInput.SetKey(KeyCode.LeftShift, false);
+            World.Place(player, Number(words[1]), Number(words[2]), words.Length == 4);
             return true;
         case "workbench" when words.Length == 3:
             var at = new Vector3(Number(words[1]), 0f, Number(words[2]));

@@ -6,7 +6,6 @@ using BepInEx.Bootstrap;
 using FenmeNia.TerrainAdjuster;
 using Jotunn.Managers;
 using UnityEngine;
-using UnityEngine.InputSystem;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -77,32 +76,8 @@ internal sealed class Game : IDisposable
         EngineLoop.Step();
     }
 
-    /// <summary>
-    /// Ctrl held, one frame a notch; returns what the game read from the wheel.
-    /// </summary>
-    internal float Wheel(int notches, bool ctrl = true)
-    {
-        float read = 0f;
-        ZInput.SetKey(KeyCode.LeftControl, ctrl);
-        for (int i = 0; i < Math.Abs(notches); i++)
-        {
-            Mouse.current.scroll.value = new Vector2(0f, Math.Sign(notches) * 120f);
-            EngineLoop.Step();
-            read += ZInput.GetMouseScrollWheel();
-        }
-        Mouse.current.scroll.value = default;
-        ZInput.SetKey(KeyCode.LeftControl, false);
-        return read;
-    }
-
-    internal void Place(float x, float z, bool shift = false)
-    {
-        Player.m_aimPoint = new Vector3(x, 0f, z);
-        Player.m_placeRequested = true;
-        ZInput.SetKey(KeyCode.LeftShift, shift);
-        EngineLoop.Step();
-        ZInput.SetKey(KeyCode.LeftShift, false);
-    }
+    internal float Wheel(int notches, bool ctrl = true) => World.Wheel(notches, ctrl);
+    internal void Place(float x, float z, bool shift = false) => World.Place(Player, x, z, shift);
 
     internal static float Height(float x, float z)
     {

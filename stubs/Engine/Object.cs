@@ -17,9 +17,7 @@ namespace UnityEngine
         internal bool destroyed;
         public virtual string name { get; set; } = "";
         public static implicit operator bool(Object value) => value is not null && !value.destroyed;
-        public override string ToString() => name;
 
-        public static GameObject Instantiate(GameObject original) => EngineLoop.Copy(original, null, null);
         public static GameObject Instantiate(GameObject original, Transform parent) => EngineLoop.Copy(original, parent, null);
         public static GameObject Instantiate(GameObject original, Vector3 position, Quaternion rotation) =>
             EngineLoop.Copy(original, null, position);
@@ -39,7 +37,6 @@ namespace UnityEngine
         public Transform transform { get; }
         public bool activeSelf { get; private set; } = true;
         public bool activeInHierarchy => activeSelf && (transform.parent is null || transform.parent.gameObject.activeInHierarchy);
-        public GameObject gameObject => this;
 
         public GameObject(string name = "New Game Object")
         {

@@ -112,7 +112,6 @@ public class Recipe : ScriptableObject
     public int m_amount = 1;
     public bool m_enabled = true;
     public int m_minStationLevel = 1;
-    public CraftingStation m_craftingStation;
     public Piece.Requirement[] m_resources = Array.Empty<Piece.Requirement>();
 }
 

@@ -100,6 +100,36 @@ public static class World
         player.m_aimPoint = point;
     }
 
+    /// <summary>
+    /// Holds Ctrl (or not) and turns the wheel, one frame a notch; returns what the game read from it.
+    /// </summary>
+    public static float Wheel(int notches, bool ctrl = true)
+    {
+        float read = 0f;
+        ZInput.SetKey(KeyCode.LeftControl, ctrl);
+        for (int i = 0; i < System.Math.Abs(notches); i++)
+        {
+            Mouse.current.scroll.value = new Vector2(0f, System.Math.Sign(notches) * 120f);
+            EngineLoop.Step();
+            read += ZInput.GetMouseScrollWheel();
+        }
+        Mouse.current.scroll.value = default;
+        ZInput.SetKey(KeyCode.LeftControl, false);
+        return read;
+    }
+
+    /// <summary>
+    /// Aims at (x, z) and places the selected piece in one frame, Shift held if asked.
+    /// </summary>
+    public static void Place(Player player, float x, float z, bool shift)
+    {
+        player.m_aimPoint = new Vector3(x, 0f, z);
+        player.m_placeRequested = true;
+        ZInput.SetKey(KeyCode.LeftShift, shift);
+        EngineLoop.Step();
+        ZInput.SetKey(KeyCode.LeftShift, false);
+    }
+
     private static T Prefab<T>(GameObject container, string name) where T : Component
     {
         var prefab = new GameObject(name);
