@@ -2,6 +2,7 @@
 // as the loader does, lets the game announce its prefabs, then plays the local player from the
 // commands on standard input, one a line, stepping one frame after each.
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using BepInEx;
@@ -28,7 +29,10 @@ while ((line = System.Console.ReadLine()) != null && line.Trim() != "quit")
     {
         if (!Run(words)) System.Console.WriteLine(Usage);
     }
-    catch (FormatException) { System.Console.WriteLine(Usage); }
+    catch (Exception exception) when (exception is FormatException or OverflowException or KeyNotFoundException)
+    {
+        System.Console.WriteLine(Usage);
+    }
     EngineLoop.Step();
 }
 UnityEngine.Object.Destroy(plugin.gameObject);
@@ -96,8 +100,8 @@ bool Run(string[] words)
             for (int dz = 2; dz >= -2; dz--)
                 Say(string.Join(" ", Enumerable.Range(-2, 5).Select(dx =>
                 {
-                    Heightmap.GetHeight(new Vector3(x + dx, 0f, z + dz), out float height);
-                    return height.ToString("F2", CultureInfo.InvariantCulture).PadLeft(6);
+                    bool ground = Heightmap.GetHeight(new Vector3(x + dx, 0f, z + dz), out float height);
+                    return (ground ? height.ToString("F2", CultureInfo.InvariantCulture) : "-").PadLeft(6);
                 })));
             return true;
         case "status" when words.Length == 1:

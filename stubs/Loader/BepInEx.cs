@@ -176,7 +176,8 @@ namespace BepInEx.Configuration
             }
         }
 
-        public ConfigEntryBase this[string section, string key] => entries.First(e => e.Section == section && e.Key == key);
+        public ConfigEntryBase this[string section, string key] =>
+            entries.FirstOrDefault(e => e.Section == section && e.Key == key) ?? throw new KeyNotFoundException(section + "." + key);
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
         {
