@@ -205,7 +205,6 @@ public class TerrainComp : MonoBehaviour
         m_modifiedPaint = new bool[count];
         m_paintMask = new Color[count];
         m_initialized = true;
-        m_hmap.Poke(true);
     }
 
     /// <summary>
