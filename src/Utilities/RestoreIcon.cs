@@ -21,9 +21,9 @@ internal static class RestoreIcon
                     : new Color(.06f, .08f, .12f, 1f);
                 // Each glyph cell is 6x6 pixels; rows count down from y=52, so row 0 is drawn at
                 // the top.
-                int column = (x - 17) / 6, lineFromBottom = (52 - y) / 6;
+                int column = (x - 17) / 6, row = (52 - y) / 6;
                 // The x and y bounds keep column and row inside the glyph before it is indexed.
-                if (x >= 17 && x < 47 && y > 10 && y <= 52 && lineFromBottom < 7 && glyph[lineFromBottom][column] == '1')
+                if (x >= 17 && x < 47 && y > 10 && y <= 52 && row < 7 && glyph[row][column] == '1')
                     pixel = new Color(.94f, .9f, 1f, 1f);
                 pixels[y * 64 + x] = pixel;
             }
