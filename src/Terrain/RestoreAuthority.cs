@@ -69,7 +69,7 @@ namespace FenmeNia.TerrainAdjuster.Terrain
     [HarmonyPatch]
     internal static class RestoreTerrainExecution
     {
-        private static readonly int FlatMaskKey=StringExtensionMethods.GetStableHashCode("fenmenia.terrainadjuster.flatmask.v1");
+        private static readonly int FlatMaskKey="fenmenia.terrainadjuster.flatmask.v1".GetStableHashCode();
         private static readonly AccessTools.FieldRef<Heightmap,HeightmapBuilder.HMBuildData> BuildData=AccessTools.FieldRefAccess<Heightmap,HeightmapBuilder.HMBuildData>("m_buildData");
 
         [HarmonyPrefix][HarmonyPatch(typeof(TerrainComp),"InternalDoOperation")]
@@ -247,7 +247,7 @@ namespace FenmeNia.TerrainAdjuster.Terrain
             if(!TerrainMenu.Operation||__result!=TerrainMenu.Operation.m_settings)return;
             try
             {
-                int protocol=pkg.ReadInt();if(protocol!=Protocol)throw new InvalidOperationException("Unsupported Super Flat RPC version.");
+                if(pkg.ReadInt()!=Protocol)throw new InvalidOperationException("Unsupported Super Flat RPC version.");
                 // The same 1 to 20 wire limits as the restore brush. The config clamp follows.
                 float radius=pkg.ReadSingle();if(!FlatGrid.Finite(radius)||radius<1f||radius>20f)throw new InvalidOperationException("Invalid Super Flat RPC radius.");
                 radius=RadiusMath.Clamp(radius,ModConfig.MinimumRadius.Value,ModConfig.MaximumRadius.Value);
@@ -335,9 +335,9 @@ namespace FenmeNia.TerrainAdjuster.Terrain
     [HarmonyPatch]
     internal static class SuperFlatTerrain
     {
-        private static readonly int MaskKey=StringExtensionMethods.GetStableHashCode("fenmenia.terrainadjuster.flatmask.v1");
+        private static readonly int MaskKey="fenmenia.terrainadjuster.flatmask.v1".GetStableHashCode();
         private sealed class State{internal bool Capture;internal float[] Baseline;internal bool[] Mask;}
-        private static readonly ConditionalWeakTable<TerrainComp,State> states=new ConditionalWeakTable<TerrainComp,FenmeNia.TerrainAdjuster.Terrain.SuperFlatTerrain.State>();
+        private static readonly ConditionalWeakTable<TerrainComp,State> states=new ConditionalWeakTable<TerrainComp,State>();
 
         [HarmonyPrefix][HarmonyPatch(typeof(TerrainComp),"ApplyToHeightmap")]
         private static void BeforeRebuild([SuppressMessage("Style","IDE1006:Naming Styles",Justification="Valheim TerrainComp state")]TerrainComp __instance,
