@@ -69,7 +69,7 @@ namespace FenmeNia.TerrainAdjuster.Terrain
     [HarmonyPatch]
     internal static class RestoreTerrainExecution
     {
-        private static readonly int FlatMaskKey="fenmenia.terrainadjuster.flatmask.v1".GetStableHashCode();
+        private static readonly int FlatMaskKey=SuperFlatTerrain.MaskKey;
         private static readonly AccessTools.FieldRef<Heightmap,HeightmapBuilder.HMBuildData> BuildData=AccessTools.FieldRefAccess<Heightmap,HeightmapBuilder.HMBuildData>("m_buildData");
 
         [HarmonyPrefix][HarmonyPatch(typeof(TerrainComp),"InternalDoOperation")]
@@ -335,7 +335,7 @@ namespace FenmeNia.TerrainAdjuster.Terrain
     [HarmonyPatch]
     internal static class SuperFlatTerrain
     {
-        private static readonly int MaskKey="fenmenia.terrainadjuster.flatmask.v1".GetStableHashCode();
+        internal static readonly int MaskKey="fenmenia.terrainadjuster.flatmask.v1".GetStableHashCode();
         private sealed class State{internal bool Capture;internal float[] Baseline;internal bool[] Mask;}
         private static readonly ConditionalWeakTable<TerrainComp,State> states=new ConditionalWeakTable<TerrainComp,State>();
 
